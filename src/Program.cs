@@ -47,9 +47,7 @@ namespace StoreToImap
                     }
                     else if (arg.StartsWith("-n"))
                     {
-                        // Convert.ToInt16 accepts only -32768..32767. A larger value throws, and
-                        // the catch below reports it and exits.
-                        portnr = Convert.ToInt16(arg.Substring(2));
+                        portnr = Convert.ToInt32(arg.Substring(2));
                     }
                     else if (arg.StartsWith("-r"))
                     {
