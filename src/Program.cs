@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Mail;
-using MimeMessage = AE.Net.Mail;
+using AeMail = AE.Net.Mail;
 
 namespace StoreToImap
 {
@@ -109,7 +109,7 @@ namespace StoreToImap
 
             try
             {
-                using (MimeMessage.ImapClient ic = new MimeMessage.ImapClient(server, user, password, MimeMessage.AuthMethods.Login, portnr, true, false))
+                using (AeMail.ImapClient ic = new AeMail.ImapClient(server, user, password, AeMail.AuthMethods.Login, portnr, true, false))
                 {
                     // Returning here leaves the using block, so the client is still disposed.
                     if (!ic.IsAuthenticated)
@@ -123,7 +123,7 @@ namespace StoreToImap
                     // from it.
                     int mailcount = ic.GetMessageCount();
 
-                    MimeMessage.MailMessage m = new MimeMessage.MailMessage();
+                    AeMail.MailMessage m = new AeMail.MailMessage();
 
                     foreach (string file in files)
                     {
@@ -132,7 +132,7 @@ namespace StoreToImap
                             // A file that cannot be read or attached is skipped. The loop carries
                             // on, and the failure is noted in errorlog so it appears in the
                             // message body.
-                            MimeMessage.Attachment att = new MimeMessage.Attachment((File.ReadAllBytes(file)), MimeTypeMap.GetMimeType(Path.GetExtension(file)), Path.GetFileName(file),true);
+                            AeMail.Attachment att = new AeMail.Attachment((File.ReadAllBytes(file)), MimeTypeMap.GetMimeType(Path.GetExtension(file)), Path.GetFileName(file),true);
                             m.Attachments.Add(att);
                             Console.WriteLine("Added " + file);
                         }
@@ -158,8 +158,8 @@ namespace StoreToImap
                     {
                         // The range runs past the count taken before the append, so the new
                         // message and any that arrived meanwhile are fetched too.
-                        MimeMessage.MailMessage[] newmails = ic.GetMessages(0, 10 + mailcount, true, false);
-                        foreach (MimeMessage.MailMessage oldmail in newmails)
+                        AeMail.MailMessage[] newmails = ic.GetMessages(0, 10 + mailcount, true, false);
+                        foreach (AeMail.MailMessage oldmail in newmails)
                         {
                             // Only messages with the same title, carrying this tool's id domain
                             // and not the one just stored are removed. Mail from elsewhere with a
