@@ -57,8 +57,7 @@ namespace StoreToImap
                     {
                         Console.WriteLine("(c) 2015 Jane Example");
                         Console.WriteLine("Based on ae.net.mail");
-                        DateTime s = RetrieveLinkerTimestamp();
-                        Console.WriteLine("Build date " + s.ToLongDateString());
+                        Console.WriteLine("Build date " + RetrieveLinkerTimestamp().ToLongDateString());
                         Console.WriteLine(" ");
                         Console.WriteLine("Backup files to IMAP mail folder");
                         Console.WriteLine("Params:");
@@ -132,7 +131,7 @@ namespace StoreToImap
                             // A file that cannot be read or attached is skipped. The loop carries
                             // on, and the failure is noted in errorlog so it appears in the
                             // message body.
-                            AeMail.Attachment att = new AeMail.Attachment((File.ReadAllBytes(file)), MimeTypeMap.GetMimeType(Path.GetExtension(file)), Path.GetFileName(file),true);
+                            AeMail.Attachment att = new AeMail.Attachment(File.ReadAllBytes(file), MimeTypeMap.GetMimeType(Path.GetExtension(file)), Path.GetFileName(file),true);
                             m.Attachments.Add(att);
                             Console.WriteLine("Added " + file);
                         }
